@@ -20,7 +20,7 @@ while ((line = Console.ReadLine()) != null)
     {
         if (!Run(w)) return;
     }
-    catch (FormatException)
+    catch (Exception e) when (e is FormatException || e is ArgumentException)
     {
         NotUnderstood(line);
     }

@@ -30,6 +30,7 @@ public sealed class RoundManager : MonoBehaviour
     // Places each hazard whose curve is positive now on the spawners that list it, in turn.
     public void SpawnMapObjects()
     {
+        if (currentLevel == null) return;
         RandomMapObject[] spawners = FindObjectsOfType<RandomMapObject>();
         foreach (SpawnableMapObject spawnable in currentLevel.spawnableMapObjects)
         {
