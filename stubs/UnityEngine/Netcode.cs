@@ -52,12 +52,11 @@ namespace Unity.Netcode
         }
 
         internal void ConnectClient(ulong clientId, NetworkObject playerObject) =>
-            _clients[clientId] = new NetworkClient { ClientId = clientId, PlayerObject = playerObject };
+            _clients[clientId] = new NetworkClient { PlayerObject = playerObject };
     }
 
     public sealed class NetworkClient
     {
-        public ulong ClientId { get; internal set; }
         public NetworkObject PlayerObject { get; internal set; }
     }
 
@@ -133,7 +132,7 @@ namespace Unity.Netcode
     {
         private readonly List<byte> _bytes;
 
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => _bytes = new List<byte>(size);
+        public FastBufferWriter(int size, Allocator allocator) => _bytes = new List<byte>(size);
 
         public void WriteValueSafe(in ulong value) => _bytes.AddRange(BitConverter.GetBytes(value));
 
