@@ -6,7 +6,7 @@ using TurnOffLandmines.Example;
 using UnityEngine;
 
 const string Commands = "land <level> <landmines>, leave, mine <x> <z>, player <x> <z>, wait <seconds>, look, interact, bind <path>, " +
-    "host, client <id>, join <id> <x> <z>, receive <message> <from> [<networkObjectId> [true|false]], marker <name> <x> <z>, spawn, mines, quit";
+    "host, client <id>, disconnect, join <id> <x> <z>, receive <message> <from> [<networkObjectId> [true|false]], marker <name> <x> <z>, spawn, mines, quit";
 
 var world = new World();
 Console.WriteLine("Commands: " + Commands);
@@ -51,6 +51,7 @@ bool Run(string[] w)
         case ("bind", 2): world.Bind(w[1]); Console.WriteLine($"Interact rebound to {w[1]}."); break;
         case ("host", 1): world.Host(); Console.WriteLine("Hosting as client 0."); break;
         case ("client", 2): world.Client(ulong.Parse(w[1], CultureInfo.InvariantCulture)); Console.WriteLine($"Connected as client {w[1]}."); break;
+        case ("disconnect", 1): world.Disconnect(); Console.WriteLine("Left the session."); break;
         case ("join", 4):
             var player = world.Join(ulong.Parse(w[1], CultureInfo.InvariantCulture), F(w[2]), F(w[3]));
             Console.WriteLine($"Client {w[1]} joined at {player.transform.position}, NetworkObjectId {player.GetComponent<Unity.Netcode.NetworkObject>().NetworkObjectId}.");

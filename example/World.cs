@@ -32,6 +32,7 @@ namespace TurnOffLandmines.Example
             new GameObject("HUDManager").AddComponent<HUDManager>();
             LocalPlayer = NewPlayer("Player", 0f, 0f);
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = LocalPlayer;
+            new GameObject("NetworkManager").AddComponent<NetworkManager>();
 
             var actions = new InputActionAsset();
             _interact = actions.AddActionMap("Movement").AddAction("Interact");
@@ -135,11 +136,13 @@ namespace TurnOffLandmines.Example
 
         public void Host()
         {
-            new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+            NetworkManager.Singleton.StartHost();
             LocalPlayer.GetComponent<NetworkObject>().SpawnAsPlayerObject(NetworkManager.ServerClientId);
         }
 
-        public void Client(ulong clientId) => new GameObject("NetworkManager").AddComponent<NetworkManager>().StartClient(clientId);
+        public void Client(ulong clientId) => NetworkManager.Singleton.StartClient(clientId);
+
+        public void Disconnect() => NetworkManager.Singleton.Shutdown();
 
         // As host: a remote player connects, standing at (x, 0, z).
         public PlayerControllerB Join(ulong clientId, float x, float z)

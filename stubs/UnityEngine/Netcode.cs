@@ -1,5 +1,5 @@
 // Stand-in for Unity's Netcode for GameObjects and Unity.Collections: a session on this machine only, as host
-// (client 0) or as one client; spawned objects and player objects; named messages, whose sends are printed and
+// (client 0) or as one client, left and started again on the same NetworkManager; spawned objects and player objects; named messages, whose sends are printed and
 // recorded, and whose arrival from a peer is a call; the byte buffers they carry. Not Netcode: there is no transport.
 using System;
 using System.Collections.Generic;
@@ -51,6 +51,16 @@ namespace Unity.Netcode
             return true;
         }
 
+        // Leaves the session: the object stays for the next one, which gets a new messaging manager.
+        public void Shutdown()
+        {
+            foreach (NetworkObject networkObject in SpawnManager.SpawnedObjects.Values) networkObject.IsSpawned = false;
+            SpawnManager.SpawnedObjects.Clear();
+            _clients.Clear();
+            IsListening = IsServer = false;
+            CustomMessagingManager = null;
+        }
+
         internal void ConnectClient(ulong clientId, NetworkObject playerObject) =>
             _clients[clientId] = new NetworkClient { PlayerObject = playerObject };
     }
@@ -70,7 +80,7 @@ namespace Unity.Netcode
     public sealed class NetworkObject : MonoBehaviour
     {
         public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned { get; private set; }
+        public bool IsSpawned { get; internal set; }
 
         // Stand-in: without a session there is nothing to spawn into, and the object stays local.
         public void Spawn(bool destroyWithScene = false)
