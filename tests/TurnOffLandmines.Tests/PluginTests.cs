@@ -272,6 +272,10 @@ namespace TurnOffLandmines.Tests
         public void ClientWaitsForTheHostsResult()
         {
             World world = Load(NeverFails);
+            // A player who hosted before joins as a client: the same NetworkManager, a new session.
+            world.Host();
+            world.Wait(1f);
+            world.Disconnect();
             world.Client(3);
             world.Land("Experimentation", 0);
             Landmine mine = world.AddMine(0.8f, 0f);

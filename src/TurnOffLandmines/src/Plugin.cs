@@ -42,6 +42,7 @@ namespace TurnOffLandmines
         private int _successfulDisarmsThisRound;
         private AudioClip _failureWarningBeepClip;
         private NetworkManager _registeredNetworkManager;
+        private CustomMessagingManager _registeredMessagingManager;
         private bool _networkMessageHandlersRegistered;
 
         private const string FailureWarningText = "FAILURE, RUN.";
@@ -355,7 +356,7 @@ namespace TurnOffLandmines
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsListening || manager.CustomMessagingManager == null) return;
 
-            if (_networkMessageHandlersRegistered && _registeredNetworkManager == manager) return;
+            if (_networkMessageHandlersRegistered && _registeredNetworkManager == manager && _registeredMessagingManager == manager.CustomMessagingManager) return;
 
             // A handler already registered on an old manager is stale. Replace it rather
             // than leaving a host or client with handlers referencing a torn-down object.
@@ -377,6 +378,7 @@ namespace TurnOffLandmines
                 successfulDisarmResultRegistered = true;
 
                 _registeredNetworkManager = manager;
+                _registeredMessagingManager = manager.CustomMessagingManager;
                 _networkMessageHandlersRegistered = true;
                 Logger.LogInfo("Networked landmine warning and successful-disarm messaging registered.");
             }
@@ -411,7 +413,7 @@ namespace TurnOffLandmines
 
             try
             {
-                CustomMessagingManager messaging = _registeredNetworkManager.CustomMessagingManager;
+                CustomMessagingManager messaging = _registeredMessagingManager;
                 if (messaging != null)
                 {
                     messaging.UnregisterNamedMessageHandler(FailureWarningRequestMessage);
