@@ -1,6 +1,7 @@
 // Stand-in for Unity's Netcode for GameObjects and Unity.Collections: a session on this machine only, as host
-// (client 0) or as one client, left and started again on the same NetworkManager; spawned objects and player objects; named messages, whose sends are printed and
-// recorded, and whose arrival from a peer is a call; the byte buffers they carry. Not Netcode: there is no transport.
+// (client 0) or as one client, left and started again on the same NetworkManager; spawned objects and player
+// objects; named messages, whose sends are printed and recorded, and whose arrival from a peer is a call; the
+// byte buffers they carry. Not Netcode: there is no transport.
 using System;
 using System.Collections.Generic;
 using System.Linq;
