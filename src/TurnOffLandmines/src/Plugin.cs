@@ -1062,11 +1062,11 @@ namespace TurnOffLandmines
         private AudioClip CreateFailureWarningBeepClip()
         {
             const int sampleRate = 44100;
-            const float gameplayFrequency = 1550f;
-            const float warningHz = 10f;
+            const float warningToneFrequency = 1550f;
+            const float warningPulseRate = 10f;
             const float warningDuration = 0.7f;
             const float warningPeakAmplitude = 0.32f;
-            const float warningPeriod = 1f / warningHz;
+            const float warningPeriod = 1f / warningPulseRate;
             const float warningOnDuration = 0.055f;
             const float warningEdgeDuration = 0.003f;
             int warningSampleCount = Mathf.CeilToInt(sampleRate * warningDuration);
@@ -1079,7 +1079,7 @@ namespace TurnOffLandmines
 
                 // Slight short attack/release avoids a harsh click at each rapid pulse.
                 float gate = Mathf.Clamp01(Mathf.Min(phase / warningEdgeDuration, (warningOnDuration - phase) / warningEdgeDuration));
-                warningSamples[i] = Mathf.Sin(2f * Mathf.PI * gameplayFrequency * time) * warningPeakAmplitude * gate;
+                warningSamples[i] = Mathf.Sin(2f * Mathf.PI * warningToneFrequency * time) * warningPeakAmplitude * gate;
             }
 
             AudioClip clip = AudioClip.Create("TurnOffLandmines_FailureWarningBeep", warningSampleCount, 1, sampleRate, false);
@@ -1354,14 +1354,14 @@ namespace TurnOffLandmines
             // Ask Unity's Input System for the player's remappable "Interact"
             // action. Render it with the game's own square-bracket style:
             // [E] or [MB 1].
-            string es = GetInteractBindingDisplayName();
-            if (string.IsNullOrWhiteSpace(es))
-                es = "E"; // Startup fallback before the settings object exists.
+            string bindingName = GetInteractBindingDisplayName();
+            if (string.IsNullOrWhiteSpace(bindingName))
+                bindingName = "E"; // Startup fallback before the settings object exists.
 
             // Normalize so the final text always has exactly one open and one
             // close bracket.
-            es = es.Trim().Trim('[', ']');
-            return $"Turn off : [{es}]";
+            bindingName = bindingName.Trim().Trim('[', ']');
+            return $"Turn off : [{bindingName}]";
         }
 
         private string GetInteractBindingDisplayName()
