@@ -52,6 +52,7 @@ namespace TurnOffLandmines
         private const float IdleMaintenanceInterval = 0.75f;
         private const float ExplosionDelay = 0.7f;
         private const float InteractionZoneRadius = 0.72f;
+        private const float InteractionZoneHeight = 0.45f;
         private const float MinInteractionRadius = 0.5f;
         private const float DefaultInteractionRadius = 1f;
         private const float MaxInteractionRadius = 1.5f;
@@ -986,7 +987,7 @@ namespace TurnOffLandmines
                 bool inRange = localPlayer != null && offset.magnitude <= interactionRadius && !state.Processing && !IsMineSpent(mine);
 
                 state.Trigger.interactable = inRange;
-                state.Zone.transform.position = mine.transform.position + Vector3.up * HoldDuration;
+                state.Zone.transform.position = mine.transform.position + Vector3.up * InteractionZoneHeight;
 
                 if (state.Trigger.hoverIcon == null && _vanillaInteractionIcon != null)
                     state.Trigger.hoverIcon = _vanillaInteractionIcon;
