@@ -929,8 +929,7 @@ namespace TurnOffLandmines
                 return;
             }
 
-            Scene activeScene = SceneManager.GetActiveScene();
-            string currentSceneName = activeScene.name;
+            string currentSceneName = SceneManager.GetActiveScene().name;
             if (_cachedMines == null || currentSceneName != _lastDiscoverySceneName || Time.unscaledTime >= _nextMineDiscoveryTime)
             {
                 _cachedMines = UnityEngine.Object.FindObjectsOfType<Landmine>();
@@ -1377,8 +1376,7 @@ namespace TurnOffLandmines
 
                 // IngamePlayerSettings.playerInput -> PlayerInput.actions asset.
                 object playerInput = GetMember(settings, "playerInput");
-                object actionsValue = GetMember(playerInput, "actions");
-                InputActionAsset actions = actionsValue as InputActionAsset;
+                InputActionAsset actions = GetMember(playerInput, "actions") as InputActionAsset;
                 if (actions == null) return "E";
 
                 InputAction interact = actions.FindAction("Interact", false)
